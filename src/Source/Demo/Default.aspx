@@ -1,0 +1,7 @@
+<%@ Page Language="C#" %>
+<html>
+<body>
+	<form runat="server">
+	</form>
+</body>
+</html>
