@@ -43,7 +43,7 @@ namespace Demo.Classes
 			sb.AppendFormat("<tr><td class='label'>IP Address</td><td>{0}</td></tr>", context.Request.UserHostAddress);
 			sb.AppendFormat("<tr><td class='label'>Browser</td><td>{0} {1} {2}</td></tr>", context.Request.Browser.Platform, context.Request.Browser.Browser, context.Request.Browser.Version);
 
-			sb.Append(FormatException(ex, this, 1));
+			sb.Append(FormatException(ex, this, 0));
 
 			if (context.Request != null)
 			{
@@ -114,7 +114,7 @@ namespace Demo.Classes
 
 			if (httpException != null)
 			{
-				return string.Format("HTTP Error {0}: {1}", httpException.ErrorCode, httpException.Message);
+				return string.Format("HTTP Error {0}: {1}", httpException.GetHttpCode(), httpException.Message);
 			}
 
 			var viewStateException = ex as System.Web.UI.ViewStateException;
