@@ -248,6 +248,7 @@ namespace Demo.Classes
 			// Send message.
 			var client = new SmtpClient();
 			client.Send(message);
+			message.Attachments.Dispose();
 		}
 
 		#endregion Methods
