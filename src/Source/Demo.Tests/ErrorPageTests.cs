@@ -26,6 +26,7 @@ namespace Demo.Tests
 		[Fact]
 		public async Task FailingRequestIsReportedAndShownOnTheErrorPage()
 		{
+			var started = DateTime.UtcNow.AddSeconds(-1);
 			var response = await Crash();
 			var page = await response.Content.ReadAsStringAsync();
 			var title = Title(page);
@@ -40,7 +41,7 @@ namespace Demo.Tests
 			Assert.Contains("View technical information", page);
 
 			var folder = Path.Combine(ApplicationErrorModule.Settings.CrashReportPath, "127.0.0.1");
-			Assert.Contains(Directory.GetFiles(folder), file => File.ReadAllText(file).Contains(title));
+			Assert.Contains(Directory.GetFiles(folder), file => File.GetLastWriteTimeUtc(file) >= started && File.ReadAllText(file).Contains(title));
 			Assert.Contains(Mails(), mail => mail.Contains("Subject: " + title));
 		}
 
