@@ -4,8 +4,7 @@
 # "./run.sh test" serves on 8080 for the tests of src/Source/Demo.Tests, runs them and stops.
 set -e
 cd "$(dirname "$0")"
-ROOT=$PWD
-SITE=$ROOT/src/Source/Demo
+SITE=$PWD/src/Source/Demo
 RUN=/tmp/Demo
 [ "$1" = test ] && PORT=8080 || PORT=${1:-${PORT:-8080}}
 dotnet build "$SITE" -nologo -v q
@@ -35,7 +34,7 @@ trap 'kill $(jobs -p) 2>/dev/null; wait' EXIT
 /usr/bin/python3 stubs/mailserver.py -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$RUN/Mail" &
 fastcgi-mono-server4 /applications=/:"$SITE"/ /socket=tcp:127.0.0.1:$((PORT + 1)) > "$RUN/fastcgi.log" 2>&1 &
 nginx -c "$RUN/nginx/nginx.conf" &
-until curl -s -o /dev/null "http://127.0.0.1:$PORT/Default.aspx"; do sleep 1; done
+until curl -sf -o /dev/null "http://127.0.0.1:$PORT/Default.aspx"; do sleep 1; done
 if [ "$1" = test ]; then
 	dotnet test src/Source/Demo.Tests
 else
