@@ -58,6 +58,24 @@ namespace Demo.Tests
 			Assert.Contains("<a href=\"/\">Go to the home page</a>", page);
 			Assert.Contains("<a href=\"/login.aspx\">Go to the login page</a>", page);
 			Assert.DoesNotContain("View technical information", page);
+
+			response = await m_client.GetAsync("/<b>missing.aspx");
+			Assert.Contains("Address: /&lt;b&gt;missing.aspx", await response.Content.ReadAsStringAsync());
+		}
+
+		[Fact]
+		public async Task MarkupInAFailingRequestIsShownAsText()
+		{
+			var request = new HttpRequestMessage(HttpMethod.Get, "/Default.aspx?q=<b>bold</b>");
+			request.Headers.Referrer = new Uri(m_client.BaseAddress, "/Default.aspx?r=<b>bold</b>");
+			var response = await m_client.SendAsync(request);
+			var page = await response.Content.ReadAsStringAsync();
+
+			Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+			Assert.Contains("q=\"<b>bold</b>\"", Title(page));
+			Assert.Contains("Default.aspx?q=&lt;b&gt;bold&lt;/b&gt;", page);
+			Assert.Contains("Default.aspx?r=&lt;b&gt;bold&lt;/b&gt;", page);
+			Assert.DoesNotContain("<b>bold</b>", page);
 		}
 
 		[Fact]

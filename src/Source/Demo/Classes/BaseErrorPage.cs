@@ -81,14 +81,14 @@ namespace Demo.Classes
 						report = new CrashReport(ex);
 					}
 
-					CrashReportTitle.Text = report.Title;
+					CrashReportTitle.Text = Server.HtmlEncode(report.Title);
 					CrashReportBody.Text = report.Body;
 					ReportTitle.Value = report.Title;
 					ReportBody.Value = report.Body;
 					NextSteps.EnableTechnicalInformation = true;
 				}
 
-				BrokenUrl.Text = GetBrokenUrl();
+				BrokenUrl.Text = Server.HtmlEncode(GetBrokenUrl());
 			}
 			else
 			{

@@ -21,7 +21,7 @@ namespace Demo.Classes
 			var context = HttpContext.Current;
 			var sb = new StringBuilder();
 			sb.Append("<div id='crash-report'>");
-			sb.AppendFormat("<h2>{0}: {1}</h2>", ex.GetType().Name, ex.Message);
+			sb.AppendFormat("<h2>{0}: {1}</h2>", ex.GetType().Name, context.Server.HtmlEncode(ex.Message));
 
 			if (comment != null)
 			{
@@ -31,11 +31,11 @@ namespace Demo.Classes
 			sb.Append("<table class='style-one'>");
 			sb.AppendFormat("<tr><td class='label'>Time</td><td>{0:dddd - MMM d, yyyy h:mm tt} {1} ({2:h:mm tt} UTC)</td></tr>", DateTime.Now, TimeZone.CurrentTimeZone.StandardName, DateTime.UtcNow);
 			sb.AppendFormat("<tr><td class='label'>Host</td><td>{0}</td></tr>", context.Request.Url.Host);
-			sb.AppendFormat("<tr><td class='label'>Request</td><td>{0}</td></tr>", context.Request.Url);
+			sb.AppendFormat("<tr><td class='label'>Request</td><td>{0}</td></tr>", context.Server.HtmlEncode(context.Request.Url.ToString()));
 
 			if (context.Request.UrlReferrer != null)
 			{
-				sb.AppendFormat("<tr><td class='label'>Referrer</td><td>{0}</td></tr>", context.Request.UrlReferrer);
+				sb.AppendFormat("<tr><td class='label'>Referrer</td><td>{0}</td></tr>", context.Server.HtmlEncode(context.Request.UrlReferrer.ToString()));
 			}
 
 			sb.AppendFormat("<tr><td class='label'>User Identity</td><td>{0}</td></tr>", context.Request.IsAuthenticated ? context.User.Identity.Name : "Anonymous");
@@ -102,7 +102,7 @@ namespace Demo.Classes
 				sb.AppendFormat("<tr><td class='label'>Source</td><td>{0}</td></tr>", ex.Source);
 			}
 
-			sb.AppendFormat("<tr><td class='label'>Message</td><td>{0}</td></tr>", FormatExceptionMessage(ex));
+			sb.AppendFormat("<tr><td class='label'>Message</td><td>{0}</td></tr>", HttpContext.Current.Server.HtmlEncode(FormatExceptionMessage(ex)));
 			sb.AppendFormat("<tr><td class='label'>Stack Trace</td><td>{0}</td></tr>", FormatExceptionStackTrace(ex));
 
 			return sb.ToString();
