@@ -39,6 +39,8 @@ namespace Demo.Tests
 			Assert.Contains("<a href=\"/\">Go to the home page</a>", page);
 			Assert.Contains("<a href=\"/login.aspx\">Go to the login page</a>", page);
 			Assert.Contains("View technical information", page);
+			Assert.Contains("Login1$Password</td><td>***********", page);
+			Assert.DoesNotContain("s3cret", page);
 
 			var folder = Path.Combine(ApplicationErrorModule.Settings.CrashReportPath, "127.0.0.1");
 			Assert.Contains(Directory.GetFiles(folder), file => File.GetLastWriteTimeUtc(file) >= started && File.ReadAllText(file).Contains(title));
@@ -107,11 +109,11 @@ namespace Demo.Tests
 		#region Methods
 
 		/// <summary>
-		///   Posts a tampered view state to the home page, which fails, and follows the site to its error page.
+		///   Posts a tampered view state and a password to the home page, which fails, and follows the site to its error page.
 		/// </summary>
 		private Task<HttpResponseMessage> Crash()
 		{
-			var form = new FormUrlEncodedContent(new Dictionary<string, string> { { "__VIEWSTATE", "garbage" } });
+			var form = new FormUrlEncodedContent(new Dictionary<string, string> { { "__VIEWSTATE", "garbage" }, { "Login1$Password", "s3cret" } });
 
 			return m_client.PostAsync("/Default.aspx", form);
 		}

@@ -61,7 +61,7 @@ namespace Demo.Classes
 					context.Request.Form,
 					sb,
 					exclude: new[] { "__VIEWSTATE" },
-					mask: null);
+					mask: Array.FindAll(context.Request.Form.AllKeys, key => key != null && key.IndexOf("Password", StringComparison.OrdinalIgnoreCase) >= 0));
 
 				DescribeValues(
 					"Cookies",
