@@ -35,11 +35,9 @@ namespace Demo.Classes
 		{
 			base.OnInit(e);
 
-			//We are disabling ViewState MAC (Message Authentication Check) because by default ASP.NET 3.5 has EnableViewStateMac set to true.
-			//That means, any postback while the page is in error will fail with validation of viewstate failed error.
-			//Disabling the EnableViewStateMac for this "error" page clears out the specific error. However if there are more errors
-			//the page won't be able to fix them.
-			EnableViewStateMac = false;
+			//We are keeping ViewState MAC (Message Authentication Check) enabled for this "error" page, so a postback with altered
+			//view state fails with validation of viewstate failed error instead of being accepted.
+			EnableViewStateMac = true;
 
 			SubmitQuickErrorReportButton.Click += SubmitQuickErrorReportButtonOnClick;
 		}
