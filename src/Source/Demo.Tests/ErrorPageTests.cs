@@ -26,7 +26,9 @@ namespace Demo.Tests
 		[Fact]
 		public async Task FailingRequestIsReportedAndShownOnTheErrorPage()
 		{
-			var started = DateTime.UtcNow.AddSeconds(-1);
+			var folder = Path.Combine(ApplicationErrorModule.Settings.CrashReportPath, "127.0.0.1");
+			var earlier = Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
+			await Crash();
 			var response = await Crash();
 			var page = await response.Content.ReadAsStringAsync();
 			var title = Title(page);
@@ -42,8 +44,9 @@ namespace Demo.Tests
 			Assert.Contains("Login1$Password</td><td>***********", page);
 			Assert.DoesNotContain("s3cret", page);
 
-			var folder = Path.Combine(ApplicationErrorModule.Settings.CrashReportPath, "127.0.0.1");
-			Assert.Contains(Directory.GetFiles(folder), file => File.GetLastWriteTimeUtc(file) >= started && File.ReadAllText(file).Contains(title));
+			var reports = Directory.GetFiles(folder).Except(earlier).ToList();
+			Assert.Equal(2, reports.Count);
+			Assert.Contains(reports, file => File.ReadAllText(file).Contains(title));
 			Assert.Contains(Mails(), mail => mail.Contains("Subject: " + title));
 		}
 

@@ -171,7 +171,7 @@ namespace Demo.Classes
 			}
 
 			var filePath = string.Format(
-				@"{0}/{1}/{2:yyyy.MM.dd.HH.mm.ss}{3}.html",
+				@"{0}/{1}/{2:yyyy.MM.dd.HH.mm.ss.fff}{3}.html",
 				Settings.CrashReportPath,
 				host,
 				DateTime.UtcNow,
