@@ -81,6 +81,7 @@ namespace Demo.Tests
 			Assert.Contains("Default.aspx?q=&lt;b&gt;bold&lt;/b&gt;", page);
 			Assert.Contains("Default.aspx?r=&lt;b&gt;bold&lt;/b&gt;", page);
 			Assert.DoesNotContain("<b>bold</b>", page);
+			Assert.DoesNotContain("&nbsp;in <", page);
 		}
 
 		[Fact]

@@ -133,7 +133,7 @@ namespace Demo.Classes
 
 			if (ex.StackTrace != null)
 			{
-				stackTrace = ex.StackTrace.Replace(" at ", "\n<br /> at ").Trim();
+				stackTrace = HttpContext.Current.Server.HtmlEncode(ex.StackTrace).Replace(" at ", "\n<br /> at ").Trim();
 
 				if (stackTrace.StartsWith("<br /> at "))
 				{
