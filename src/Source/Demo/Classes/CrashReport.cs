@@ -1,7 +1,6 @@
 namespace Demo.Classes
 {
 	using System;
-	using System.Collections;
 	using System.Collections.Generic;
 	using System.Collections.Specialized;
 	using System.Text;
