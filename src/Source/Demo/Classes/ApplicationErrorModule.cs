@@ -77,9 +77,7 @@ namespace Demo.Classes
 
 		private void Application_Error(object sender, EventArgs e)
 		{
-			var enabled = Settings.Enabled;
-
-			if (!enabled)
+			if (!Settings.Enabled)
 			{
 				return;
 			}
@@ -170,14 +168,12 @@ namespace Demo.Classes
 				return null;
 			}
 
-			var filePath = string.Format(
+			return string.Format(
 				@"{0}/{1}/{2:yyyy.MM.dd.HH.mm.ss.fff}{3}.html",
 				Settings.CrashReportPath,
 				host,
 				DateTime.UtcNow,
 				string.IsNullOrEmpty(action) ? string.Empty : "." + action);
-
-			return filePath;
 		}
 
 		private static string SaveCrashReport(CrashReport report, HttpRequest request, string action)
