@@ -142,9 +142,9 @@ namespace Demo.Classes
 		{
 			var user = "Anonymous";
 
-			if (Request.IsAuthenticated && this.Page.User != null)
+			if (Request.IsAuthenticated && User != null)
 			{
-				user = this.Page.User.Identity.Name;
+				user = User.Identity.Name;
 			}
 
 			return user;
