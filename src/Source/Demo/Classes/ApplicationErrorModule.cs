@@ -129,9 +129,9 @@ namespace Demo.Classes
 			{
 				SendEmail(report, attachment);
 			}
-			catch (Exception ex2)
+			catch (Exception emailException)
 			{
-				SaveCrashReport(new CrashReport(ex2), request, "SendEmail");
+				SaveCrashReport(new CrashReport(emailException), request, "SendEmail");
 			}
 
 			// If Replace Response is disabled, then avoid redirecting to the error pages configured using IIS custom errors.
